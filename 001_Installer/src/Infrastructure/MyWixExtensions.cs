@@ -27,12 +27,12 @@ namespace Installer.Infrastructure
                 @"(%PROCESSOR_ARCHITECTURE=""AMD64"") or (%PROCESSOR_ARCHITECTURE=""IA64"")");
         }
 
-        public static System.Version GetFileVersion(string directoryPath, string fileName)
+        public static System.Version GetFileVersion(this string directoryPath, string fileName)
         {
             return new System.Version(FileVersionInfo.GetVersionInfo(Path.Combine(directoryPath, fileName)).FileVersion);
         }
 
-        public static string GetProductVersion(string directoryPath, string fileName)
+        public static string GetProductVersion(this string directoryPath, string fileName)
         {
             return FileVersionInfo.GetVersionInfo(Path.Combine(directoryPath, fileName)).ProductVersion.Replace('+', '_');
         }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Installer.Bundle;
 using Installer.Infrastructure;
 using WixSharp;
 using WixSharp.Controls;
@@ -203,6 +202,15 @@ namespace Installer.Msi
 		{
 		    return sqlCeFolders.Concat(new[] {"de", "es", "it", "pl", "pt", "pt-BR", "ru", "zh", "Libs", "Samples", "Jobs"})
 		        .Select(subDir => GetFoldersRecursively(subDir, Settings.FiberizerwebWpfBinFolder));
+		}
+
+        private static Dir GetFoldersRecursively(string subDir, string parentFolder)
+		{
+			var folder = Path.Combine(parentFolder, subDir);
+			return new Dir(GetDirectoryName(folder),
+				new WixEntity[] { new DirFiles(Path.Combine(folder, "*.*")) }
+					.Concat(Directory.GetDirectories(folder).Select(subFolder => GetFoldersRecursively(GetDirectoryName(subFolder), folder)))
+					.ToArray());
 		}
 
         private static string GetDirectoryName(string directoryFullPath)
