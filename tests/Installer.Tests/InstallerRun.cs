@@ -81,7 +81,7 @@ namespace Installer.Tests
                 RedirectStandardError = true
             };
             var stubs = Path.Combine(Repo, "stubs");
-            start.EnvironmentVariables["PATH"] = $"{stubs}/wix:{stubs}/bin:" + Environment.GetEnvironmentVariable("PATH");
+            start.EnvironmentVariables["PATH"] = $"{stubs}/wix:{stubs}/signing:" + Environment.GetEnvironmentVariable("PATH");
             start.EnvironmentVariables["WIXSHARP_WIXDIR"] = Path.Combine(stubs, "wix");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var process = Process.Start(start))
