@@ -53,9 +53,8 @@ namespace WixSharp.Bootstrapper
             var package = new XElement("MsiPackage", new XAttribute("Id", id), new XAttribute("SourceFile", SourceFile));
             if (InstallCondition != null) package.SetAttributeValue("InstallCondition", InstallCondition);
             if (Description != null) package.SetAttributeValue("Description", Description);
-            foreach (var pair in (MsiProperties ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-                package.Add(new XElement("MsiProperty", new XAttribute("Name", pair.Split('=')[0]),
-                    new XAttribute("Value", pair.Substring(pair.IndexOf('=') + 1))));
+            foreach (var pair in Extensions.Pairs(MsiProperties))
+                package.Add(new XElement("MsiProperty", new XAttribute("Name", pair.Key), new XAttribute("Value", pair.Value)));
             return package;
         }
     }

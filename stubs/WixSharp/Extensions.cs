@@ -22,6 +22,13 @@ namespace WixSharp
             return result;
         }
 
+        /// <summary>The NAME=VALUE pairs of a ';'-separated list.</summary>
+        internal static IEnumerable<KeyValuePair<string, string>> Pairs(string list)
+        {
+            return (list ?? "").Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries)
+                .Select(pair => new KeyValuePair<string, string>(pair.Split('=')[0].Trim(), pair.Substring(pair.IndexOf('=') + 1).Trim()));
+        }
+
         public static XElement AddAttributes(this XElement element, IDictionary<string, string> attributes)
         {
             foreach (var attribute in attributes)

@@ -124,8 +124,8 @@ namespace WixSharp
                 new XAttribute("Manufacturer", ControlPanelInfo.Manufacturer ?? ""), new XAttribute("UpgradeCode", UpgradeCode.ToString().ToUpper()));
             var package = new XElement("Package", new XAttribute("InstallerVersion", "200"), new XAttribute("Compressed", "yes"),
                 new XAttribute("InstallScope", InstallScope), new XAttribute("Platform", Platform), new XAttribute("Description", Description ?? Name));
-            foreach (var pair in (Package.AttributesDefinition ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-                package.SetAttributeValue(pair.Split('=')[0].Trim(), pair.Substring(pair.IndexOf('=') + 1).Trim());
+            foreach (var pair in Extensions.Pairs(Package.AttributesDefinition))
+                package.SetAttributeValue(pair.Key, pair.Value);
             product.Add(package, new XElement("Media", new XAttribute("Id", "1"), new XAttribute("Cabinet", "product.cab"), new XAttribute("EmbedCab", "yes")));
             AddControlPanelInfo(generator);
 
