@@ -65,4 +65,4 @@ blank "$b/TraceReport_MergeModules_x86.msi" "$b/dotNetFx45_Full_x86_x64.exe" "$b
     "$inst/database/emptydb_with_sa.sdf"
 for icon in FD FD-plus FS LTSync brasator trace-opx; do blank "$inst/other/$icon.ico"; done
 
-exe "$work/../.../packages/EntityFramework.6.1.1/tools/migrate.exe" 6.1.1.0 6.1.1
+exe "$work/../packages/EntityFramework.6.1.1/tools/migrate.exe" 6.1.1.0 6.1.1

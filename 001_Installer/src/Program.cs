@@ -600,14 +600,14 @@ namespace Installer
                                                    "                        Permanent = \"yes\" \r\n" +
                                                    "                        Vital = \"yes\"\r\n" +
                                                    "                        InstallCommand = \"/q\"\r\n" +
-                                                   "                        DetectCondition=\"(Netfx4FullVersion=&quot;4.5.50709&quot;) AND (NOT VersionNT64 OR (Netfx4x64FullVersion=&quot;4.5.50709&quot;))\"\r\n" +
-                                                   "                        InstallCondition=\"(VersionNT >= v6.0 OR VersionNT64 >= v6.0) AND (NOT (Netfx4FullVersion=&quot;4.5.50709&quot; OR Netfx4x64FullVersion=&quot;4.5.50709&quot;))\"\r\n" +
+                                                   "                        DetectCondition=\"(Netfx4FullVersion >= v4.5.50709) AND (NOT VersionNT64 OR (Netfx4x64FullVersion >= v4.5.50709))\"\r\n" +
+                                                   "                        InstallCondition=\"(VersionNT >= v6.0 OR VersionNT64 >= v6.0) AND (NOT (Netfx4FullVersion >= v4.5.50709 OR Netfx4x64FullVersion >= v4.5.50709))\"\r\n" +
                                                    "                        SourceFile = \"" + Path.Combine(Settings.InstallerBundleFolder, "dotNetFx45_Full_x86_x64.exe") +
                                                    "\" />\r\n" +
                                                    "        </PackageGroup>"));
 
-            // DetectCondition counts .NET as present only when the version string is exactly
-            // 4.5.50709, and on 64-bit Windows both views must report it. Permanent="yes" keeps
+            // DetectCondition counts .NET as present when the version is 4.5.50709 or later, and
+            // on 64-bit Windows both views must report it. Permanent="yes" keeps
             // .NET installed when the bundle is removed.
             document.Root.Add(fragmentElement);
         }

@@ -26,7 +26,7 @@ namespace Installer
         public static readonly string LocaleStr;
         public static readonly string SignStr;
 
-        public const string EfMigrateTool = @"..\...\packages\EntityFramework.6.1.1\tools\migrate.exe";
+        public const string EfMigrateTool = @"..\packages\EntityFramework.6.1.1\tools\migrate.exe";
         public const string Manufacturer = "BrasaTor";
         public const string UrlInfoAbout = "http://www.instrument-vendor.example/";
 

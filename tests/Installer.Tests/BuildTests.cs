@@ -75,7 +75,7 @@ namespace Installer.Tests
 
             var entries = run.Entries("FiberizerDesktopPlus64.msi");
             Assert.Contains("bin/Release/ox.sdf", entries);
-            Assert.Contains(".../packages/EntityFramework.6.1.1/tools/migrate.exe", entries);
+            Assert.Contains("packages/EntityFramework.6.1.1/tools/migrate.exe", entries);
             Assert.Contains("installer/bundle/FD+/Libs/Fonts/Report.ttf", entries);
             Assert.Contains("installer/bundle/FD+/amd64/sqlceme40.dll", entries);
             Assert.DoesNotContain("installer/bundle/FD+/amd64/sqlceme40.dll", run.Entries("FiberizerDesktopPlus.msi"));
@@ -103,6 +103,21 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void Everyone_may_only_read_and_run_the_install_folders_and_write_the_data_folders()
+        {
+            string[] Permissions(string msi) => run.Elements(msi, "Permission").Select(p =>
+                p.Ancestors().First(d => d.Name.LocalName == "Directory").Attribute("Name").Value + ": " +
+                string.Join(" ", p.Attributes().Where(a => a.Value == "yes").Select(a => a.Name))).ToArray();
+
+            Assert.Equal(new[] { "Scope: GenericRead GenericExecute" }, Permissions("FiberizerScope64.msi"));
+            Assert.Equal(new[] { "LTSync: GenericRead GenericExecute" }, Permissions("LTSync.msi"));
+            Assert.Equal(new[] { "Fiberizer Desktop Plus: GenericRead GenericExecute", "Database: GenericRead GenericWrite GenericExecute" },
+                Permissions("FiberizerDesktopPlus.msi"));
+            Assert.Equal(new[] { "Fiberizer: GenericRead GenericExecute", "Logs: GenericRead GenericWrite GenericExecute" },
+                Permissions("FiberizerDesktop64.msi"));
+        }
+
+        [Fact]
         public void Locale_writes_the_ui_settings_file_and_every_bundle_carries_it()
         {
             Assert.Contains("\"Locale\": \"de\"", File.ReadAllText(run.Bin("UISettings.json")));
@@ -116,6 +131,8 @@ namespace Installer.Tests
             var group = run.Elements("LTSync_1.7.3.exe", "PackageGroup").Single();
             Assert.Equal("Netfx45FullP", (string)group.Attribute("Id"));
             Assert.Equal(2, run.Elements("LTSync_1.7.3.exe", "RegistrySearch").Count());
+            Assert.Equal("(Netfx4FullVersion >= v4.5.50709) AND (NOT VersionNT64 OR (Netfx4x64FullVersion >= v4.5.50709))",
+                (string)group.Elements().Single().Attribute("DetectCondition"));
             var entries = run.Entries("LTSync_1.7.3.exe");
             Assert.Contains(entries, e => e.EndsWith("/bin/Release/Installer.exe"));
             Assert.Contains("Languages.dll", entries);

@@ -53,19 +53,22 @@ namespace Installer.Commands
                 }
             };
             process.Start();
+            var errorReading = process.StandardError.ReadToEndAsync();
             string line;
             while ((line = process.StandardOutput.ReadLine()) != null)
             {
                 Console.WriteLine(line);
             }
 
-            var error = process.StandardError.ReadToEnd();
+            var error = errorReading.Result;
             if (!string.IsNullOrEmpty(error))
             {
                 Console.WriteLine(error);
             }
             process.WaitForExit();
-            return process.ExitCode == 0;
+            var succeeded = process.ExitCode == 0;
+            process.Close();
+            return succeeded;
         }
     }
 }

@@ -49,7 +49,11 @@ namespace Installer.CustomActions
         {
             try
             {
-                Process.GetProcessesByName("ltsync").FirstOrDefault()?.Kill();
+                foreach (var process in Process.GetProcessesByName("ltsync"))
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
             }
             catch (Exception ex)
             {

@@ -63,8 +63,9 @@ namespace Installer.Msi
                     new Dir(new Id("INSTALL_DIR"), @"%ProgramFiles%\BrasaTor\Fiberizer", 
                     new WixEntity[] 
                     { 
-                        new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Write | GenericPermission.Execute),
+                        new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Execute),
                         new DirFiles(Path.Combine(FdFilesDir, "*.*")),
+                        new Dir("Logs", new WixEntity[] { new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Write | GenericPermission.Execute) }),
                     }),
                     new Dir(@"%Desktop%", new WixEntity[]
                     {

@@ -175,11 +175,11 @@ namespace Installer.Msi
 
 		private static WixEntity[] GetFilesAndFolders(string[] sqlCeFolders)
 		{
-			return new WixEntity[] { new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Write | GenericPermission.Execute) }
+			return new WixEntity[] { new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Execute) }
 				.Concat(
 						new WixEntity[]
                         { 
-						    new Dir("Database", new WixEntity[] { new File(@"bin\Release\ox.sdf")}),
+						    new Dir("Database", new WixEntity[] { new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Write | GenericPermission.Execute), new File(@"bin\Release\ox.sdf")}),
                         })
 				.Concat(new WixEntity[]
 						{
@@ -191,7 +191,7 @@ namespace Installer.Msi
 						        new FileAssociation("sor", "application/sor", "open", "\"%1\"" ){Description = "Fiberizer Desktop Plus"},
 						        new FileAssociation("oxlts", "application/oxlts", "open", "\"%1\""){Description = "Fiberizer Desktop Plus"}, 
 						        new FileAssociation("oxscout", "application/oxscout", "open", "\"%1\""){Description = "Fiberizer Desktop Plus"}),
-                            new File(@"..\...\packages\EntityFramework.6.1.1\tools\migrate.exe")
+                            new File(@"..\packages\EntityFramework.6.1.1\tools\migrate.exe")
                         }
                     )
                 .Concat(GetLanguagesAndLibsAndSamplesAndSqlCeFolders(sqlCeFolders))

@@ -64,7 +64,7 @@ namespace Installer.Msi
                     new Dir(new Id("INSTALL_DIR"), @"%ProgramFiles%\BrasaTor\Scope", 
                     new WixEntity[] 
                     { 
-                        new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Write | GenericPermission.Execute),
+                        new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Execute),
                         new DirFiles(Path.Combine(ScopeFilesDir, "*.*")),
                         new Dir("Fonts", new WixEntity[] { new DirFiles(Path.Combine(ScopeFilesDir, "Fonts\\*.*")) }),
                         new Dir("etc_gui", new WixEntity[] { new DirFiles(Path.Combine(ScopeFilesDir, "etc_gui\\*.*")) }),

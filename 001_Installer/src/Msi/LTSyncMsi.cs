@@ -52,7 +52,7 @@ namespace Installer.Msi
                 Dirs = new[]
                 {
                     new Dir(new Id("INSTALL_DIR"), @"%ProgramFiles%\BrasaTor\LTSync", new WixEntity[] {
-                        new DirPermission("Everyone", GenericPermission.All),
+                        new DirPermission("Everyone", GenericPermission.Read | GenericPermission.Execute),
                          new DirFiles(Path.Combine(LTSyncFilesDir, @"*.*")),
                         new Dir("LIB", new DirFiles(Path.Combine(LTSyncFilesDir, @"LIB\*.*")))
                     }),
