@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Microsoft.Deployment.WindowsInstaller;
 using WixSharp;
 using File = System.IO.File;

@@ -191,7 +191,7 @@ namespace Installer.Msi
 						        new FileAssociation("sor", "application/sor", "open", "\"%1\"" ){Description = "Fiberizer Desktop Plus"},
 						        new FileAssociation("oxlts", "application/oxlts", "open", "\"%1\""){Description = "Fiberizer Desktop Plus"}, 
 						        new FileAssociation("oxscout", "application/oxscout", "open", "\"%1\""){Description = "Fiberizer Desktop Plus"}),
-                            new File(@"..\packages\EntityFramework.6.1.1\tools\migrate.exe")
+                            new File(Settings.EfMigrateTool)
                         }
                     )
                 .Concat(GetLanguagesAndLibsAndSamplesAndSqlCeFolders(sqlCeFolders))
